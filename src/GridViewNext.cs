@@ -534,8 +534,9 @@ namespace System.Web.UI.WebControls
 
                 foreach (string s in TitleList)
                 {
-                    // A title absent from the extracted values is left as stored, so columns that
-                    // are hidden or read-only keep their session value.
+                    // Only a row open for editing hands back values: a title absent from them is
+                    // left as stored, so other rows and hidden or read-only columns keep their
+                    // session value.
                     if (newValues[s] != null)
                     {
                         if (this.Table.Rows[i][s].ToString() != newValues[s].ToString())
@@ -560,7 +561,7 @@ namespace System.Web.UI.WebControls
                 if (field.Visible)
                 {
                     oldValues.Clear();
-                    field.ExtractValuesFromCell(oldValues, (DataControlFieldCell)Row.Cells[i], Row.RowState, true);
+                    field.ExtractValuesFromCell(oldValues, (DataControlFieldCell)Row.Cells[i], Row.RowState, false);
                     foreach (DictionaryEntry item in oldValues)
                     {
                         newValues[item.Key] = item.Value;
