@@ -404,13 +404,13 @@ namespace System.Web.UI.WebControls
                 e.Cancel = true;
             }
             base.OnRowCancelingEdit(e);
-            // A row added by Insert or AutoInsert that is cancelled before being updated is
-            // removed again, so abandoned blank rows do not pile up.
+            // A row added by Insert or AutoInsert, always the last row, that is cancelled before
+            // being updated is removed again, so abandoned blank rows do not pile up.
             if (InsertState)
             {
                 if (isBoundUsingTitleList)
                 {
-                    TableDeleteRow(e.RowIndex);
+                    TableDeleteRow(this.Table.Rows.Count - 1);
                     InsertState = false;
                 }
             }
@@ -440,6 +440,9 @@ namespace System.Web.UI.WebControls
                 if (isBoundUsingTitleList)
                 {
                     ExtractRows_Renew();
+                    // Once the row added by Insert or AutoInsert, the last row, is deleted, Cancel
+                    // has no added row left to remove.
+                    InsertState = InsertState && e.RowIndex < this.Table.Rows.Count - 1;
                     TableDeleteRow(e.RowIndex);
                 }
             }
