@@ -419,7 +419,6 @@ namespace System.Web.UI.WebControls
             {
                 if (isBoundUsingTitleList)
                 {
-                    ExtractRows_Renew();
                     this.EditIndex = -1;
                     DataBind();
                 }

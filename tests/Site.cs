@@ -94,15 +94,26 @@ namespace GridViewNext.Tests
         static readonly Regex Cell = new Regex("<td>(.*?)</td>", RegexOptions.Singleline);
         static readonly Regex Link = new Regex("__doPostBack\\(&#39;(.*?)&#39;,&#39;(.*?)&#39;\\)\">(\\w+)</a>");
 
-        readonly HttpClient client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() });
+        readonly HttpClient client;
         readonly Uri address;
         readonly Dictionary<string, string> typed = new Dictionary<string, string>();
         string html;
 
-        public Browser(Site site)
+        public Browser(Site site) : this(new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }), site.Address)
         {
-            address = site.Address;
+        }
+
+        Browser(HttpClient client, Uri address)
+        {
+            this.client = client;
+            this.address = address;
             html = client.GetStringAsync(address).Result;
+        }
+
+        // Opens another view of the page in the same session.
+        public Browser NewView()
+        {
+            return new Browser(client, address);
         }
 
         // The grid's rows as "Name,City;..."; an open input shows as [value].
