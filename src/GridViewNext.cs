@@ -405,8 +405,9 @@ namespace System.Web.UI.WebControls
             }
             base.OnRowCancelingEdit(e);
             // A row added by Insert or AutoInsert, always the last row, that is cancelled before
-            // being updated is removed again, so abandoned blank rows do not pile up.
-            if (InsertState)
+            // being updated is removed again, so abandoned blank rows do not pile up; a handler
+            // that calls StopRenewAction keeps it.
+            if (InsertState && !ActionCancel)
             {
                 if (isBoundUsingTitleList)
                 {
