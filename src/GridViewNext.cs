@@ -351,8 +351,8 @@ namespace System.Web.UI.WebControls
                         ExtractRows_Renew();
 
                         //Raises the RowInserting event.
-                        if (OnRowInsertingEvent != null)
-                            OnRowInsertingEvent(this, new EventArgs());
+                        if (RowInserting != null)
+                            RowInserting(this, new EventArgs());
 
                         // A RowInserting handler may call StopRenewAction to skip the insert; the
                         // flag is reset after each command so it applies to one action only.
@@ -578,39 +578,6 @@ namespace System.Web.UI.WebControls
 
         //事件类型（兼容版本）1.1
         public delegate void OnRowInserting(object sender, EventArgs e);
-        OnRowInserting OnRowInsertingEvent;
-
-        public event OnRowInserting RowInserting
-        {
-            add
-            {
-                OnRowInserting d;
-                OnRowInserting d2 = OnRowInsertingEvent;
-
-                // Adding and removing handlers loops until the compare-exchange succeeds, so
-                // concurrent subscribers do not lose each other's handlers.
-                do
-                {
-                    d = d2;
-                    OnRowInserting d3 = (OnRowInserting)Delegate.Combine(d, value);
-                    d2 = System.Threading.Interlocked.CompareExchange(ref OnRowInsertingEvent, d3, d);
-                }
-                while (d2 != d);
-            }
-
-            remove
-            {
-                OnRowInserting d;
-                OnRowInserting d2 = OnRowInsertingEvent;
-
-                do
-                {
-                    d = d2;
-                    OnRowInserting d3 = (OnRowInserting)Delegate.Remove(d, value);
-                    d2 = System.Threading.Interlocked.CompareExchange(ref OnRowInsertingEvent, d3, d);
-                }
-                while (d2 != d);
-            }
-        }
+        public event OnRowInserting RowInserting;
     }
 }
