@@ -315,24 +315,24 @@ namespace System.Web.UI.WebControls
 
         private static System.Web.UI.Control DataBoundControlHelperFindControl(System.Web.UI.Control control, string controlID)
         {
-            System.Web.UI.Control control2 = control;
-            System.Web.UI.Control control3 = null;
+            System.Web.UI.Control container = control;
+            System.Web.UI.Control found = null;
             // When the control is the page, it is searched directly, as it has no naming container
             // to climb.
             if (control == control.Page)
             {
                 return control.FindControl(controlID);
             }
-            while (control3 == null && control2 != control.Page)
+            while (found == null && container != control.Page)
             {
-                control2 = control2.NamingContainer;
-                if (control2 == null)
+                container = container.NamingContainer;
+                if (container == null)
                 {
                     return null;
                 }
-                control3 = control2.FindControl(controlID);
+                found = container.FindControl(controlID);
             }
-            return control3;
+            return found;
         }
         //行改变事件
         //1.
@@ -556,16 +556,16 @@ namespace System.Web.UI.WebControls
         OrderedDictionary ExtractRowValues(DataControlFieldCollection Columns, GridViewRow Row)
         {
             OrderedDictionary newValues = new OrderedDictionary(Columns.Count);
-            OrderedDictionary oldValues = new OrderedDictionary();
+            OrderedDictionary cellValues = new OrderedDictionary();
 
             for (int i = 0; i <= Columns.Count - 1; i++)
             {
                 DataControlField field = Columns[i];
                 if (field.Visible)
                 {
-                    oldValues.Clear();
-                    field.ExtractValuesFromCell(oldValues, (DataControlFieldCell)Row.Cells[i], Row.RowState, false);
-                    foreach (DictionaryEntry item in oldValues)
+                    cellValues.Clear();
+                    field.ExtractValuesFromCell(cellValues, (DataControlFieldCell)Row.Cells[i], Row.RowState, false);
+                    foreach (DictionaryEntry item in cellValues)
                     {
                         newValues[item.Key] = item.Value;
                     }
