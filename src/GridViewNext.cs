@@ -202,13 +202,13 @@ namespace System.Web.UI.WebControls
             {
                 if (isBoundUsingTitleList)
                 {
-                    return (this.DataView.Table);
+                    return this.DataView.Table;
                 }
                 else
                 {
                     // Outside title-list mode this cast requires DataSource to be a DataView; any
                     // other source throws.
-                    return (((DataView)this.DataSource).Table);
+                    return ((DataView)this.DataSource).Table;
                 }
             }
         }
@@ -308,7 +308,7 @@ namespace System.Web.UI.WebControls
                 if (c != null && c is IDataSource)
                 {
                     IDataSource ids = (IDataSource)c;
-                    ids.GetView(this.DataMember).Select(DataSourceSelectArguments.Empty, new System.Web.UI.DataSourceViewSelectCallback(PerformNextDataBinding));
+                    ids.GetView(this.DataMember).Select(DataSourceSelectArguments.Empty, PerformNextDataBinding);
                 }
             }
         }
@@ -495,7 +495,7 @@ namespace System.Web.UI.WebControls
         //数据扩展的绑定方法
         protected void PerformNextDataBinding(System.Collections.IEnumerable data)
         {
-            if ((data != null))
+            if (data != null)
             {
                 IsBound = true;
                 // Data that is not a DataView still marks the grid as bound, so no later copy is
@@ -505,7 +505,7 @@ namespace System.Web.UI.WebControls
                     // Existing session rows are cleared, then only the title columns are copied as
                     // strings; a source without one of those columns throws.
                     Table.Rows.Clear();
-                    DataTable odt = ((DataView)(data)).Table;
+                    DataTable odt = ((DataView)data).Table;
                     for (int i = 0; i < odt.Rows.Count; i++)
                     {
                         DataRow dr = TableNewRow;
